@@ -92,7 +92,9 @@ namespace AldaTo
         {
             string msg;
 
-            switch (errorCode)
+            // The wrappers pass the native LONG, negative for these codes; the mask gives the
+            // unsigned value that the constants hold.
+            switch (errorCode & 0xFFFFFFFF)
             {
                 case SCARD_F_INTERNAL_ERROR:
                     msg = "An internal consistency check failed.";
@@ -288,7 +290,7 @@ namespace AldaTo
         public SCardException(long errorCode)
             : base(getSCardMessageException(errorCode))
         {
-            m_errCode = errorCode;
+            m_errCode = errorCode & 0xFFFFFFFF;
         }
 
         /// <summary>
@@ -298,10 +300,10 @@ namespace AldaTo
         public SCardException(string msg, long errorCode)
             : base(msg)
         {
-            m_errCode = errorCode;
+            m_errCode = errorCode & 0xFFFFFFFF;
             // The detail line is added only for codes between the first and last named constant; a
             // code outside that range leaves the caller's message alone.
-            if ((errorCode >= SCARD_F_INTERNAL_ERROR) && (errorCode <= SCARD_W_CARD_NOT_AUTHENTICATED))
+            if ((m_errCode >= SCARD_F_INTERNAL_ERROR) && (m_errCode <= SCARD_W_CARD_NOT_AUTHENTICATED))
                 m_errMsg = getSCardMessageException(errorCode);
         }
 

@@ -219,9 +219,8 @@ namespace AldaTo
 				// state is required.
 				Int32 nReaderStateSize = Marshal.SizeOf(readersState[0]);
 				pReaderStates = Marshal.AllocHGlobal(readersState.Length * nReaderStateSize);
-				// Pointer arithmetic goes through int and so assumes a 32-bit process; on 64-bit
-				// the address can be truncated.
-				int pTemp = (int)pReaderStates;
+				// Pointer arithmetic goes through long so the whole address is kept on 64-bit too.
+				long pTemp = (long)pReaderStates;
 
 				for (UInt32 i = 0; i < nReaders; ++i)
 				{
@@ -246,7 +245,7 @@ namespace AldaTo
 					throw new SCardException(message, m_nLastError);
 				}
 
-				pTemp = (int)pReaderStates;
+				pTemp = (long)pReaderStates;
 				for (UInt32 i = 0; i < nReaders; ++i)
 				{
 					readersState[i] = (SCARD_READERSTATE)Marshal.PtrToStructure((IntPtr)pTemp, typeof(SCARD_READERSTATE));
