@@ -103,7 +103,7 @@ namespace Tests
         }
 
         [Fact]
-        public void GetStatusChangeReportsACardTimesOutAndIsCancelled()
+        public async Task GetStatusChangeReportsACardTimesOutAndIsCancelled()
         {
             SCardManager manager = Manager("Reader A=" + Atr);
 
@@ -117,11 +117,11 @@ namespace Tests
             Assert.Equal(unchecked((int)0x8010000A), manager.GetStatusChange(50, states));
 
             Task<SCardException> waiting = Task.Run(() => Assert.Throws<SCardException>(() => manager.GetStatusChange(10000, states)));
-            while (!waiting.Wait(50))
+            while (await Task.WhenAny(waiting, Task.Delay(50)) != waiting)
             {
                 manager.Cancel();
             }
-            Assert.Equal(SCardException.SCARD_E_CANCELLED, waiting.Result.ErrCode);
+            Assert.Equal(SCardException.SCARD_E_CANCELLED, (await waiting).ErrCode);
         }
 
         [Fact]
