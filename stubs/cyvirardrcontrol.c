@@ -19,6 +19,7 @@ typedef unsigned char BYTE;
 #define RDR_BAD_SIZE 3
 
 #define SN_SIZE 32
+#define MAX_READERS 16
 #define RF_PARAMS_SIZE 128
 #define FIRMWARE_MAJOR 1
 #define FIRMWARE_MINOR 4
@@ -29,19 +30,16 @@ static int rfActive, polling;
 static BYTE negotiationSpeed;
 static BYTE staticRF[RF_PARAMS_SIZE], dynamicRF[RF_PARAMS_SIZE];
 
-/* Writes at most max slots of the readers' serial numbers into list; returns how many there are
- * (all of them when list is NULL). */
+/* Writes at most max slots of the readers' serial numbers into list; returns how many it wrote. */
 static DWORD reader_slots(BYTE *list, DWORD max)
 {
     const char *s = getenv("CYVIRA_READERS");
     DWORD n = 0;
-    while (s && *s && (!list || n < max)) {
+    while (s && *s && n < max) {
         size_t len = strcspn(s, ";");
         if (len > 0 && len <= SN_SIZE) {
-            if (list) {
-                memset(list + n * SN_SIZE, 0, SN_SIZE);
-                memcpy(list + n * SN_SIZE, s, len);
-            }
+            memset(list + n * SN_SIZE, 0, SN_SIZE);
+            memcpy(list + n * SN_SIZE, s, len);
             n++;
         }
         s += len + (s[len] == ';');
@@ -64,19 +62,16 @@ int RDR_OpenComm(void)
 
 int RDR_OpenCommEx(const BYTE *lpSN)
 {
-    DWORD n = reader_slots(NULL, 0);
-    BYTE *list = calloc(n ? n : 1, SN_SIZE);
-    int rc = RDR_UNKNOWN_READER;
-    reader_slots(list, n);
+    BYTE list[MAX_READERS * SN_SIZE];
+    DWORD n = reader_slots(list, MAX_READERS);
     for (DWORD i = 0; i < n; i++) {
         if (memcmp(list + i * SN_SIZE, lpSN, SN_SIZE) == 0) {
             memcpy(openSN, lpSN, SN_SIZE);
             opened = 1;
-            rc = RDR_OK;
+            return RDR_OK;
         }
     }
-    free(list);
-    return rc;
+    return RDR_UNKNOWN_READER;
 }
 
 int RDR_CloseComm(void)
