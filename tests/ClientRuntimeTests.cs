@@ -4,6 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using ClientRuntime;
 using ClientRuntime.TelnevanRequest;
 using Xunit;
@@ -57,6 +60,31 @@ namespace Tests
             Assert.Contains("\"params\":{\"data\":\"hello\"}", TelnevanClientProcessor.LastRequest);
             Assert.DoesNotContain("parameters", TelnevanClientProcessor.LastRequest);
             Assert.Contains("\"result\": \"hello\"", TelnevanClientProcessor.LastAnswer);
+        }
+
+        [Fact]
+        public void SendWaitsForAnAnswerThatComesInTwoParts()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task server = Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = client.GetStream();
+                    stream.Read(new byte[4096], 0, 4096);
+                    byte[] answer = Encoding.UTF8.GetBytes("{\"jsonrpc\":\"2.0\",\"result\":\"OK\",\"id\":\"4\"}");
+                    stream.Write(answer, 0, 20);
+                    Thread.Sleep(200);
+                    stream.Write(answer, 20, answer.Length - 20);
+                    stream.Read(new byte[1], 0, 1);
+                }
+            });
+            TelnevanCmd cmd = new TelnevanCmd { method = "cmd", id = "4", parameters = new TelnevanParamsCmd() };
+
+            Assert.Equal("OK", TelnevanClientProcessor.Send("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), TelnevanCommunicationPocessType.TCP, cmd));
+            server.Wait();
+            listener.Stop();
         }
 
         [Fact]

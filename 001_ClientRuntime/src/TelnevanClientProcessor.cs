@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Runtime.Serialization.Json;
@@ -38,18 +39,18 @@ namespace ClientRuntime
                 // The object is serialized with its runtime type, so subclass fields such as
                 // "parameters" are written even though obj is typed as object.
                 LastRequest = SerializationTools.jsonSerialize(obj, obj.GetType());
-                // JSON-RPC expects "params", but the member is called "parameters"; this replaces
-                // every occurrence in the text, including any inside data values.
-                LastRequest = LastRequest.Replace("parameters", "params");
+                // JSON-RPC expects "params", but the member is called "parameters"; only the key is
+                // renamed, so data values that hold the word are sent as they are.
+                LastRequest = LastRequest.Replace("\"parameters\":", "\"params\":");
             }
             catch (Exception ex)
             {
-                // The cast assumes obj is a TelnevanRequest; any other type raises an
-                // InvalidCastException here, which hides the original serialization error.
+                // The method is named only when obj is a TelnevanRequest, so a null or other object
+                // still reports the original serialization error.
                 throw new Exception(
                     "Serialisation Error(Server Side) : "
                     + ex.Message
-                    + "\r\n obj:>" + ((TelnevanRequest.TelnevanRequest)obj).method);
+                    + "\r\n obj:>" + (obj as TelnevanRequest.TelnevanRequest)?.method);
             }
             // Envoi et réception de la requête
             LastAnswer = SendRequest(
@@ -75,7 +76,7 @@ namespace ClientRuntime
 
             // retourne le résultat ou le message d'erreur
             if ( message.result == null )
-                return message.error.message;
+                return message.error?.message;
             else
                 return message.result;
         }
@@ -114,8 +115,8 @@ namespace ClientRuntime
         public static string SendRequest(TelnevanCommunicationPocessType ctype, string ip, string port, string request)
         {
             // Also applied here so that raw JSON passed straight to SendRequest gets the same
-            // renaming as Send.
-            request = request.Replace("parameters", "params");
+            // renaming of the key as Send.
+            request = request.Replace("\"parameters\":", "\"params\":");
             switch (ctype)
             {
                 case TelnevanCommunicationPocessType.TCP:
@@ -152,19 +153,20 @@ namespace ClientRuntime
                 Byte[] buf = new Byte[1024];
                 int readBytes = 0;
                 bool wasRead = false;
-                // The first Read always runs and blocks until data arrives. After that, reading
-                // continues only while bytes are already buffered, so a reply that arrives more
-                // slowly than the 10 ms pause may be cut short.
-                while (s.DataAvailable || !wasRead)
+                // The bytes are gathered and decoded once, so a multi-byte UTF-8 character split
+                // across two reads stays whole.
+                MemoryStream received = new MemoryStream();
+                // The first Read always runs and blocks until data arrives. Reading goes on, however
+                // slowly the parts come, until the server closes the connection or the bytes
+                // received hold a whole JSON object.
+                while (!wasRead || (readBytes > 0 && !IsWholeJson(received.ToArray())))
                 {
                     readBytes = s.Read(buf, 0, buf.Length);
                     answerSize += readBytes;
-                    // Each chunk is decoded separately, so a multi-byte UTF-8 character split
-                    // across a 1024-byte boundary is garbled.
-                    answer += Encoding.UTF8.GetString(buf, 0, readBytes);
+                    received.Write(buf, 0, readBytes);
                     wasRead = true;
-                    Thread.Sleep(10);
                 }
+                answer = Encoding.UTF8.GetString(received.ToArray());
                 s.Close();
             }
             catch (Exception)
@@ -173,11 +175,34 @@ namespace ClientRuntime
             }
             finally
             {
-                // Any exception during the exchange is swallowed, and whatever part of the answer
-                // was collected (possibly empty) is returned.
+                // Any exception during the exchange is swallowed, and the answer is returned
+                // empty.
                 tcp.Close();
             }
             return answer;
+        }
+
+        /// <summary>
+        /// Tells whether the bytes hold a whole JSON object or array: each bracket opened outside a
+        /// string is closed.
+        /// </summary>
+        private static bool IsWholeJson(byte[] bytes)
+        {
+            int depth = 0;
+            bool inString = false;
+            for (int i = 0; i < bytes.Length; i++)
+            {
+                char c = (char)bytes[i];
+                if (inString)
+                {
+                    if (c == '\\') i++;
+                    else if (c == '"') inString = false;
+                }
+                else if (c == '"') inString = true;
+                else if (c == '{' || c == '[') depth++;
+                else if ((c == '}' || c == ']') && --depth == 0) return true;
+            }
+            return false;
         }
 
         /// <summary>
@@ -203,13 +228,15 @@ namespace ClientRuntime
 
                     int readBytes = 0;
                     byte[] bufString = new byte[1024];
+                    MemoryStream received = new MemoryStream();
                     // Reads until the server's whole message has been received, in 1024-byte
-                    // chunks.
+                    // chunks, and decodes it once so that no character is split.
                     do
                     {
                         readBytes = pipeStream.Read(bufString, 0, bufString.Length);
-                        answer += System.Text.Encoding.UTF8.GetString(bufString, 0, readBytes);
+                        received.Write(bufString, 0, readBytes);
                     } while (pipeStream.IsMessageComplete == false);
+                    answer = System.Text.Encoding.UTF8.GetString(received.ToArray());
                 }
             }
             catch (Exception)

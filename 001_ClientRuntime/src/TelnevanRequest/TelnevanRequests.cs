@@ -61,8 +61,7 @@ namespace ClientRuntime.TelnevanRequest
         /// </summary>
         public string result;
         /// <summary>
-        /// Send reads error.message when result is null; a reply with neither field causes a
-        /// NullReferenceException there.
+        /// Send reads error.message when result is null; a reply with neither field gives null.
         /// </summary>
         public TelnevanError error;
         public string id;
