@@ -6,8 +6,9 @@
  * Readers and cards come from WINSCARD_READERS, read at each call, for example
  *   WINSCARD_READERS="Reader A=3B8F8001804F0CA000000306030001000000006A;Reader B"
  * A reader with '=' and an ATR in hex holds that card; one without is empty.
- * Handles and reader names have the types WinScardNative.cs passes: 32-bit DWORD and LONG,
- * char* names in, a UTF-16 multi-string out of SCardStatus.
+ * Context and card handles are pointer-sized (ULONG_PTR) and, on 64-bit, use the high half too, so
+ * a caller that keeps only 32 bits of one loses it. Codes are 32-bit DWORD and LONG, reader names
+ * char* in, a UTF-16 multi-string out of SCardStatus.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -20,6 +21,8 @@
 typedef uint32_t DWORD;
 typedef int32_t LONG;
 typedef unsigned char BYTE;
+typedef uintptr_t SCARDCONTEXT;
+typedef uintptr_t SCARDHANDLE;
 
 #define SCARD_E_CANCELLED ((LONG)0x80100002)
 #define SCARD_E_INVALID_HANDLE ((LONG)0x80100003)
@@ -60,8 +63,9 @@ typedef struct {
 #define MAX_NAME 128
 #define MAX_ATR 33
 #define MAX_HANDLES 64
-#define CONTEXT_BASE 0x100
-#define CARD_BASE 0x10000
+#define HIGH_HALF (~(uintptr_t)UINT32_MAX)
+#define CONTEXT_BASE (HIGH_HALF | 0x100)
+#define CARD_BASE (HIGH_HALF | 0x10000)
 
 typedef struct { char name[MAX_NAME]; BYTE atr[MAX_ATR]; DWORD atrLen; } Reader;
 typedef struct { int used; int inTransaction; DWORD protocol; char reader[MAX_NAME]; } Card;
@@ -111,20 +115,20 @@ static const Reader *find_reader(const Reader *r, int n, const char *name)
     return NULL;
 }
 
-static int context_index(DWORD h)
+static int context_index(SCARDCONTEXT h)
 {
-    DWORD i = h - CONTEXT_BASE;
+    SCARDCONTEXT i = h - CONTEXT_BASE;
     return (h >= CONTEXT_BASE && i < MAX_HANDLES && contexts[i]) ? (int)i : -1;
 }
 
-static Card *card_of(DWORD h)
+static Card *card_of(SCARDHANDLE h)
 {
-    DWORD i = h - CARD_BASE;
+    SCARDHANDLE i = h - CARD_BASE;
     return (h >= CARD_BASE && i < MAX_HANDLES && cards[i].used) ? &cards[i] : NULL;
 }
 
 /* The card handle's reader, as long as it still holds a card. */
-static LONG card_reader(DWORD hCard, Card **card, Reader *r, const Reader **reader)
+static LONG card_reader(SCARDHANDLE hCard, Card **card, Reader *r, const Reader **reader)
 {
     *card = card_of(hCard);
     if (!*card) return SCARD_E_INVALID_HANDLE;
@@ -150,7 +154,7 @@ void *GetProcAddress(void *module, const char *name)
     return module ? dlsym(module, name) : NULL;
 }
 
-LONG SCardEstablishContext(DWORD scope, void *reserved1, void *reserved2, DWORD *phContext)
+LONG SCardEstablishContext(DWORD scope, void *reserved1, void *reserved2, SCARDCONTEXT *phContext)
 {
     if (!phContext) return SCARD_E_INVALID_PARAMETER;
     for (int i = 0; i < MAX_HANDLES; i++) {
@@ -163,7 +167,7 @@ LONG SCardEstablishContext(DWORD scope, void *reserved1, void *reserved2, DWORD 
     return SCARD_E_INVALID_PARAMETER;
 }
 
-LONG SCardReleaseContext(DWORD hContext)
+LONG SCardReleaseContext(SCARDCONTEXT hContext)
 {
     int i = context_index(hContext);
     if (i < 0) return SCARD_E_INVALID_HANDLE;
@@ -171,7 +175,7 @@ LONG SCardReleaseContext(DWORD hContext)
     return 0;
 }
 
-LONG SCardCancel(DWORD hContext)
+LONG SCardCancel(SCARDCONTEXT hContext)
 {
     int i = context_index(hContext);
     if (i < 0) return SCARD_E_INVALID_HANDLE;
@@ -179,14 +183,14 @@ LONG SCardCancel(DWORD hContext)
     return 0;
 }
 
-LONG SCardFreeMemory(DWORD hContext, void *pvMem)
+LONG SCardFreeMemory(SCARDCONTEXT hContext, void *pvMem)
 {
     free(pvMem);
     return 0;
 }
 
 /* An ANSI multi-string: each name ended by NUL, the list by one more NUL. */
-LONG SCardListReaders(DWORD hContext, const char *groups, char *mszReaders, DWORD *pcchReaders)
+LONG SCardListReaders(SCARDCONTEXT hContext, const char *groups, char *mszReaders, DWORD *pcchReaders)
 {
     Reader r[MAX_READERS];
     if (context_index(hContext) < 0) return SCARD_E_INVALID_HANDLE;
@@ -208,8 +212,8 @@ LONG SCardListReaders(DWORD hContext, const char *groups, char *mszReaders, DWOR
     return 0;
 }
 
-LONG SCardConnect(DWORD hContext, const char *szReader, DWORD dwShareMode,
-                  DWORD dwPreferredProtocols, DWORD *phCard, DWORD *pdwActiveProtocol)
+LONG SCardConnect(SCARDCONTEXT hContext, const char *szReader, DWORD dwShareMode,
+                  DWORD dwPreferredProtocols, SCARDHANDLE *phCard, DWORD *pdwActiveProtocol)
 {
     Reader r[MAX_READERS];
     if (context_index(hContext) < 0) return SCARD_E_INVALID_HANDLE;
@@ -230,7 +234,7 @@ LONG SCardConnect(DWORD hContext, const char *szReader, DWORD dwShareMode,
     return SCARD_E_INVALID_PARAMETER;
 }
 
-LONG SCardReconnect(DWORD hCard, DWORD dwShareMode, DWORD dwPreferredProtocols,
+LONG SCardReconnect(SCARDHANDLE hCard, DWORD dwShareMode, DWORD dwPreferredProtocols,
                     DWORD dwInitialization, DWORD *pdwActiveProtocol)
 {
     Reader r[MAX_READERS];
@@ -243,7 +247,7 @@ LONG SCardReconnect(DWORD hCard, DWORD dwShareMode, DWORD dwPreferredProtocols,
     return 0;
 }
 
-LONG SCardDisconnect(DWORD hCard, DWORD dwDisposition)
+LONG SCardDisconnect(SCARDHANDLE hCard, DWORD dwDisposition)
 {
     Card *card = card_of(hCard);
     if (!card) return SCARD_E_INVALID_HANDLE;
@@ -253,7 +257,7 @@ LONG SCardDisconnect(DWORD hCard, DWORD dwDisposition)
 
 /* Only SCARD_AUTOALLOCATE is asked for: the UTF-16 names are allocated here and freed by
  * SCardFreeMemory. */
-LONG SCardStatus(DWORD hCard, void *mszReaderNames, DWORD *pcchReaderLen, DWORD *pdwState,
+LONG SCardStatus(SCARDHANDLE hCard, void *mszReaderNames, DWORD *pcchReaderLen, DWORD *pdwState,
                  DWORD *pdwProtocol, BYTE *pbAtr, DWORD *pcbAtrLen)
 {
     Reader r[MAX_READERS];
@@ -277,7 +281,7 @@ LONG SCardStatus(DWORD hCard, void *mszReaderNames, DWORD *pcchReaderLen, DWORD 
 
 /* The card answers a command APDU with its data field (the Lc bytes after the 5-byte header)
  * and 90 00, and a command shorter than 4 bytes with 67 00. */
-LONG SCardTransmit(DWORD hCard, const SCARD_IO_REQUEST *pioSendPci, const BYTE *pbSendBuffer,
+LONG SCardTransmit(SCARDHANDLE hCard, const SCARD_IO_REQUEST *pioSendPci, const BYTE *pbSendBuffer,
                    DWORD cbSendLength, SCARD_IO_REQUEST *pioRecvPci, BYTE *pbRecvBuffer,
                    DWORD *pcbRecvLength)
 {
@@ -301,7 +305,7 @@ LONG SCardTransmit(DWORD hCard, const SCARD_IO_REQUEST *pioSendPci, const BYTE *
 }
 
 /* The reader answers a control code with the bytes it was sent. */
-LONG SCardControl(DWORD hCard, DWORD dwControlCode, const void *lpInBuffer, DWORD nInBufferSize,
+LONG SCardControl(SCARDHANDLE hCard, DWORD dwControlCode, const void *lpInBuffer, DWORD nInBufferSize,
                   void *lpOutBuffer, DWORD nOutBufferSize, DWORD *lpBytesReturned)
 {
     if (!card_of(hCard)) return SCARD_E_INVALID_HANDLE;
@@ -311,7 +315,7 @@ LONG SCardControl(DWORD hCard, DWORD dwControlCode, const void *lpInBuffer, DWOR
     return 0;
 }
 
-LONG SCardBeginTransaction(DWORD hCard)
+LONG SCardBeginTransaction(SCARDHANDLE hCard)
 {
     Card *card = card_of(hCard);
     if (!card) return SCARD_E_INVALID_HANDLE;
@@ -319,7 +323,7 @@ LONG SCardBeginTransaction(DWORD hCard)
     return 0;
 }
 
-LONG SCardEndTransaction(DWORD hCard, DWORD dwDisposition)
+LONG SCardEndTransaction(SCARDHANDLE hCard, DWORD dwDisposition)
 {
     Card *card = card_of(hCard);
     if (!card) return SCARD_E_INVALID_HANDLE;
@@ -330,7 +334,7 @@ LONG SCardEndTransaction(DWORD hCard, DWORD dwDisposition)
 
 /* Answers at once when a reader's state differs from dwCurrentState; else waits up to dwTimeout
  * ms for a change, or until SCardCancel is called on the context. */
-LONG SCardGetStatusChange(DWORD hContext, DWORD dwTimeout, SCARD_READERSTATE *rgReaderStates,
+LONG SCardGetStatusChange(SCARDCONTEXT hContext, DWORD dwTimeout, SCARD_READERSTATE *rgReaderStates,
                           DWORD cReaders)
 {
     Reader r[MAX_READERS];

@@ -47,8 +47,7 @@ namespace Tests
             CyviraRDRControl.RDR_OpenComm();
 
             byte[] answer = CyviraRDRControl.RDR_SendCommand(0x6F, 0, new byte[] { 0x00, 0xB0, 0x00 });
-            Assert.Equal(254, answer.Length);
-            Assert.Equal(new byte[] { 0x00, 0xB0, 0x00 }, answer.Take(3));
+            Assert.Equal(new byte[] { 0x00, 0xB0, 0x00 }, answer);
         }
 
         [Fact]

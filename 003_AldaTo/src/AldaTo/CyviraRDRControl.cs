@@ -124,8 +124,7 @@ namespace AldaTo {
         }
 
         /// <summary>
-        /// Always returns the whole 254-byte buffer; the byte count the native call reports in
-        /// nOutBufferSize is dropped, so callers must know the reply length themselves. A null
+        /// Returns the reply cut to the byte count the native call reports in nOutBufferSize. A null
         /// input buffer throws NullReferenceException before the native call.
         /// </summary>
         public static byte[] RDR_SendCommand(
@@ -148,6 +147,7 @@ namespace AldaTo {
                 throw new CyviraRDRException(nErrorCode);
             }
 
+            Array.Resize(ref lpOutputBuffer, (int)nOutBufferSize);
             return lpOutputBuffer;
         }
 

@@ -8,11 +8,11 @@ namespace AldaTo
     public class SCardConnection : ISCardConnection
     {
         /// <summary>
-        /// Context and card handles are held as 32-bit values to match the uint parameters of the
-        /// native declarations.
+        /// Context and card handles are pointer-sized, like the native SCARDCONTEXT and
+        /// SCARDHANDLE.
         /// </summary>
-        private uint            m_hContext;
-        private uint            m_hCard;
+        private IntPtr          m_hContext;
+        private IntPtr          m_hCard;
         /// <summary>
         /// Holds the last native return code; every wrapper overwrites it before throwing or
         /// returning.
@@ -28,7 +28,7 @@ namespace AldaTo
 
         // class constructor, creates new ISCardConnection based on the context,
         // and reader name
-        public SCardConnection(uint hContext, string reader)
+        public SCardConnection(IntPtr hContext, string reader)
         {
             // Save the context for use when doing api calls
             m_hContext  = hContext;
@@ -55,7 +55,7 @@ namespace AldaTo
             IntPtr pdwActiveProtocol = IntPtr.Zero; 
 
             // Both native out-parameters get unmanaged buffers sized from the fields they are read
-            // back into, four bytes each.
+            // back into: a pointer-sized handle and a four-byte protocol.
             try 
             {
                 // Attempt to allocate memory for the API.
@@ -84,7 +84,7 @@ namespace AldaTo
 
                 // No error, so pick up the card and protocol handles
                 // and store them for use later on
-                m_hCard        = (uint)Marshal.ReadInt32(phCard);
+                m_hCard        = Marshal.ReadIntPtr(phCard);
                 // The handle is stored before the connected flag, so a failed call leaves the
                 // previous handle and state untouched.
                 m_nProtocol  =  (uint)Marshal.ReadInt32(pdwActiveProtocol);
@@ -109,7 +109,7 @@ namespace AldaTo
         public void Disconnect(DISCONNECT Disposition)
         {
             // Ok to try to disconnect if we are connected.
-            if(m_hCard != 0)
+            if(m_hCard != IntPtr.Zero)
             {
                 // Internal disconnect from card
                 m_nLastError = WinSCardNative._SCardDisconnect(m_hCard, (uint)Disposition);
@@ -128,7 +128,7 @@ namespace AldaTo
                     m_connected = false;
                     // Zeroing the handle makes a second Disconnect a no-op and makes Reconnect
                     // skip its native call.
-                    m_hCard = 0;
+                    m_hCard = IntPtr.Zero;
                 }
             }
         }
@@ -150,7 +150,7 @@ namespace AldaTo
             try 
             {
                 // Zero is the sentinel this class uses for "no card handle".
-                if(m_hCard != 0)
+                if(m_hCard != IntPtr.Zero)
                 {
                     // Attempt to allocate memory for the API.
                     // This is ok to do here because we cleanup in the main finally 

@@ -51,9 +51,9 @@ namespace AldaTo
 	public class SCardManager : ISCardManager
 	{
 		/// <summary>
-		/// Context handle held as a 32-bit value; zero means no context is established.
+		/// Context handle, pointer-sized like the native SCARDCONTEXT; zero means no context is established.
 		/// </summary>
-		uint m_hContext = 0;
+		IntPtr m_hContext = IntPtr.Zero;
 		int m_nLastError = 0;
 
 
@@ -70,7 +70,7 @@ namespace AldaTo
 			IntPtr pnContext = IntPtr.Zero;
 			try
 			{
-				// Native out-parameter buffer sized to the uint handle; it is freed in finally
+				// Native out-parameter buffer sized to the handle; it is freed in finally
 				// whether or not the call succeeds.
 				pnContext = Marshal.AllocHGlobal(Marshal.SizeOf(m_hContext));
 
@@ -81,7 +81,7 @@ namespace AldaTo
 					throw new SCardException(message, m_nLastError);
 				}
 
-				m_hContext = (uint)Marshal.ReadInt32(pnContext);
+				m_hContext = Marshal.ReadIntPtr(pnContext);
 			}
 			catch
 			{
@@ -100,7 +100,7 @@ namespace AldaTo
 		{
 			// Calling this without a context, or calling it twice, does nothing. If the native
 			// release fails, the handle is kept.
-			if (m_hContext != 0)
+			if (m_hContext != IntPtr.Zero)
 			{
 				m_nLastError = WinSCardNative._SCardReleaseContext(m_hContext);
 				if (m_nLastError != 0)
@@ -109,7 +109,7 @@ namespace AldaTo
 					throw new SCardException(message, m_nLastError);
 				}
 
-				m_hContext = 0;
+				m_hContext = IntPtr.Zero;
 			}
 		}
 

@@ -48,7 +48,7 @@ namespace AldaTo
         // SCardListReaders: WinSCard.h - 727
         [DllImport("WinScard.dll", EntryPoint = "SCardListReaders")]
         internal static extern int _SCardListReaders(
-            uint       hContext,
+            IntPtr     hContext,
             IntPtr     nNotUsed1,
             IntPtr     mszReaders,
             ref uint   pcchReaders);
@@ -72,7 +72,7 @@ namespace AldaTo
         // SCardReleaseContext: WinSCard.h - 1016
         [DllImport("WinScard.dll", EntryPoint = "SCardReleaseContext")]
         internal static extern int _SCardReleaseContext(
-            uint hContext);
+            IntPtr hContext);
         #endregion
 
         #region SCardCancel
@@ -80,7 +80,7 @@ namespace AldaTo
         // SCardCancel: WinSCard.h - 1496
         [DllImport("WinScard.dll", EntryPoint = "SCardCancel")]
         internal static extern int _SCardCancel(
-            uint hContext);
+            IntPtr hContext);
 
         #endregion
 
@@ -88,7 +88,7 @@ namespace AldaTo
         // WinSCard.h - 1033
         [DllImport("WinScard.dll", EntryPoint = "SCardFreeMemory")]
         internal static extern int _SCardFreeMemory(
-            uint        hContext,
+            IntPtr      hContext,
             IntPtr    pvMem
             );
         #endregion
@@ -98,7 +98,7 @@ namespace AldaTo
         // SCardConnect: WinSCard.h - 1211
         [DllImport("WinScard.dll", EntryPoint = "SCardConnect", CharSet = CharSet.Auto)]
         internal static extern int _SCardConnect(
-            uint          hContext, 
+            IntPtr        hContext, 
             string        szReader, 
             uint          dwShareMode, 
             uint          dwPreferredProtocols,
@@ -112,7 +112,7 @@ namespace AldaTo
         // SCardDisconnect: WinSCard.h - 1256
         [DllImport("WinScard.dll", EntryPoint = "SCardDisconnect")]
         internal static extern int _SCardDisconnect(
-            uint        hCard, 
+            IntPtr      hCard, 
             uint        dwDisposition);
 
         #endregion
@@ -122,7 +122,7 @@ namespace AldaTo
         // SCardReconnect: WinSCard.h - 1349
         [DllImport("WinScard.dll", EntryPoint = "SCardReconnect")]
         internal static extern int _SCardReconnect(
-            uint        hCard, 
+            IntPtr      hCard, 
             uint        dwShareMode, 
             uint        dwPreferredProtocols, 
             uint        dwInitialization,
@@ -133,9 +133,10 @@ namespace AldaTo
         #region SCardStatus
 
         // SCardStatus: WinSCard.h - 1621
-        [DllImport("WinScard.dll", EntryPoint = "SCardStatus")]
+        // CharSet.Auto takes SCardStatusW on Windows, whose UTF-16 names GetStatus reads.
+        [DllImport("WinScard.dll", EntryPoint = "SCardStatus", CharSet = CharSet.Auto)]
         internal static extern int _SCardStatus(
-            uint        hCard, 
+            IntPtr      hCard, 
             out IntPtr   mszReaders, 
             ref uint    pcchReaderLen,
             out uint    pdwState, 
@@ -150,7 +151,7 @@ namespace AldaTo
         // SCardTransmit: WinSCard.h - 1497
         [DllImport("WinScard.dll", EntryPoint = "SCardTransmit")]
         internal static extern int _SCardTransmit(
-            uint        hCard, 
+            IntPtr      hCard, 
             IntPtr      pioSendPci, 
             byte[]        pbSendBuffer, 
             uint   cbSendLength, 
@@ -165,7 +166,7 @@ namespace AldaTo
         // SCardBeginTransaction: WinSCard.h - 1539
         [DllImport("WinScard.dll", EntryPoint = "SCardBeginTransaction")]
         internal static extern int _SCardBeginTransaction(
-            uint        hCard);
+            IntPtr      hCard);
 
         #endregion
 
@@ -174,7 +175,7 @@ namespace AldaTo
         // SCardEndTransaction: WinSCard.h - 1540
         [DllImport("WinScard.dll", EntryPoint = "SCardEndTransaction")]
         internal static extern int _SCardEndTransaction(
-            uint        hCard,
+            IntPtr      hCard,
             uint        dwDisposition);
 
         #endregion
@@ -184,7 +185,7 @@ namespace AldaTo
         // SCardControl: WinSCard.h - 1568
         [DllImport("WinScard.dll", EntryPoint = "SCardControl")]
         internal static extern int _SCardControl(
-            uint        hCard,
+            IntPtr      hCard,
             uint        dwControlCode,
             byte[]        lpInBuffer, 
             uint        nInBufferSize,
@@ -199,7 +200,7 @@ namespace AldaTo
         // SCardGetStatusChange: WinSCard.h - 1434
         [DllImport("winscard.dll", EntryPoint = "SCardGetStatusChange", CharSet = CharSet.Auto)]
         internal static extern int _SCardGetStatusChange(
-              uint hContext,
+              IntPtr hContext,
               uint dwTimeout,
               IntPtr rgReaderState,
               uint cReaders);

@@ -33,7 +33,7 @@ namespace SmartCtlessEncoder
 
             foreach (string readerName in smartCardReaders)
             {
-                ISCardConnection smartCardConnection;
+                ISCardConnection smartCardConnection = null;
 
                 try
                 {
@@ -63,6 +63,12 @@ namespace SmartCtlessEncoder
                     // Only a marker in the logical call context is kept; which reader failed and
                     // why is lost.
                     CallContext.SetData("ERROR", "exception");
+                    // A card connected before the failure is released so that it is not held
+                    // exclusively; with no card handle Disconnect does nothing.
+                    if (smartCardConnection != null)
+                    {
+                        smartCardConnection.Disconnect(DISCONNECT.Unpower);
+                    }
                     continue;
                 }
             }
