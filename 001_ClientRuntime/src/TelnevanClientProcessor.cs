@@ -5,7 +5,6 @@ using System.Text;
 using System.Runtime.Serialization.Json;
 using ClientRuntime.TelnevanRequest;
 using System.Net.Sockets;
-using System.Threading;
 using System.IO.Pipes;
 
 namespace ClientRuntime
