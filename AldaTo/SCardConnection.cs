@@ -76,9 +76,6 @@ namespace AldaTo
                 // Check for error
                 if(m_nLastError != 0) 
                 {
-                    // The built string is not used; the exception text comes from the error code
-                    // alone.
-                    string s = "SCardConnect error: " + m_nLastError;
                     throw new SCardException(m_nLastError);
                 }
 
@@ -119,7 +116,6 @@ namespace AldaTo
                 {
                     // A failed disconnect keeps m_hCard, so the caller may retry with the same
                     // handle.
-                    string s = "SCardDisconnect error: " + m_nLastError;
                     throw new SCardException(m_nLastError);
                 }
                 else
@@ -166,7 +162,6 @@ namespace AldaTo
                     // Check for error
                     if(m_nLastError != 0) 
                     {
-                        string s = "SCardReconnect error: " + m_nLastError;
                         throw new SCardException(m_nLastError);
                     }
 
@@ -249,7 +244,6 @@ namespace AldaTo
             }
             else 
             {
-                string s = "SCardStatus error: " + m_nLastError;
                 throw new SCardException(m_nLastError);
             }
         }
@@ -293,7 +287,6 @@ namespace AldaTo
             // Check for error
             if(m_nLastError != 0) 
             {
-                string s = "SCardTransmit error: " + m_nLastError;
                 throw new SCardException(m_nLastError);
             }
 
@@ -339,7 +332,6 @@ namespace AldaTo
             // Check for error
             if(m_nLastError != 0) 
             {
-                string s = "SCardTransmit error: " + m_nLastError;
                 throw new SCardException(m_nLastError);
             }
 
@@ -383,7 +375,6 @@ namespace AldaTo
                 // Check for error
                 if(m_nLastError != 0) 
                 {
-                    string s = "SCardControl error: " + m_nLastError;
                     throw new SCardException(m_nLastError);
                 }
 
@@ -421,7 +412,6 @@ namespace AldaTo
             {
                 // Every transaction begun here must be closed by EndTransaction on the same
                 // handle, otherwise other connections to the card stay blocked.
-                string s = "SCardBeginTransaction error: " + m_nLastError;
                 throw new SCardException(m_nLastError);
             }
         }
@@ -435,7 +425,6 @@ namespace AldaTo
             // Check for error
             if(m_nLastError != 0) 
             {
-                string s = "SCardEndTransaction error: " + m_nLastError;
                 throw new SCardException(m_nLastError);
             }
         }
