@@ -198,7 +198,7 @@ namespace AldaTo
             // SCARD_AUTOALLOCATE asks the service to allocate the reader name buffer itself; it
             // has to be released with SCardFreeMemory on the same context.
             uint pcchReaderLen = WinSCardNative.SCARD_AUTOALLOCATE;
-            IntPtr phCard;
+            IntPtr pmszReaders;
             string smszReaderName;
 
             // Max ATR length
@@ -211,7 +211,7 @@ namespace AldaTo
             uint pdwState, pdwProtocol;
             // On return pcchReaderLen holds the character count of the multi-string, including its
             // terminating nulls.
-            m_nLastError = WinSCardNative._SCardStatus(m_hCard, out phCard, ref pcchReaderLen, 
+            m_nLastError = WinSCardNative._SCardStatus(m_hCard, out pmszReaders, ref pcchReaderLen, 
                                                            out pdwState, out pdwProtocol, 
                                                            Atr, out pbcAtrLen);
 
@@ -224,11 +224,11 @@ namespace AldaTo
                 Protocol = (PROTOCOL)pdwProtocol;
 
                 // Bug Fix for PtrToStringUni() in Net Framwork2.0
-                smszReaderName = Marshal.PtrToStringUni(phCard, (int) pcchReaderLen - 2);
+                smszReaderName = Marshal.PtrToStringUni(pmszReaders, (int) pcchReaderLen - 2);
 
-                // Freed only after the names have been copied into a managed string; phCard must
-                // not be read past this point.
-                WinSCardNative._SCardFreeMemory(m_hContext, phCard);
+                // Freed only after the names have been copied into a managed string; pmszReaders
+                // must not be read past this point.
+                WinSCardNative._SCardFreeMemory(m_hContext, pmszReaders);
 
                 // The list is split on the null separators between names, so each reader name
                 // becomes its own element.
