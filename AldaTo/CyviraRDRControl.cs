@@ -133,7 +133,7 @@ namespace AldaTo {
             byte[] lpInputBuffer) {
 
             byte[] lpOutputBuffer = new byte[MAX_CCID_DATA_SIZE];
-            uint nOutBufferSize = (uint)MAX_CCID_DATA_SIZE;
+            uint nOutBufferSize = MAX_CCID_DATA_SIZE;
 
             int nErrorCode = _RDR_SendCommand(
                 byMessageType,
@@ -222,7 +222,7 @@ namespace AldaTo {
             }
             else if (dwRFParamsSize != 128) {
                 throw new CyviraRDRException("Unexpected byte array size!",
-                    unchecked((int)0x80100014));
+                    unchecked((int)SCardException.SCARD_F_UNKNOWN_ERROR));
             }
 
             return lpRFParams;
@@ -259,7 +259,7 @@ namespace AldaTo {
             }
             else if (dwRFParamsSize != 128) {
                 throw new CyviraRDRException("Unexpected byte array size!",
-                    unchecked((int)0x80100014));
+                    unchecked((int)SCardException.SCARD_F_UNKNOWN_ERROR));
             }
 
             return lpRFParams;

@@ -24,7 +24,7 @@ namespace AldaTo
         /// T0 is assumed until Connect or Reconnect reads the protocol the card actually
         /// negotiated; Transmit picks its protocol control block from this value.
         /// </summary>
-        private uint            m_nProtocol = 0x0001;    // Default to protocol T0.
+        private uint            m_nProtocol = (uint)PROTOCOL.T0;    // Default to protocol T0.
 
         // class constructor, creates new ISCardConnection based on the context,
         // and reader name
@@ -264,13 +264,13 @@ namespace AldaTo
             IntPtr pioSendPci;
 
             // Populate request data
-            if(m_nProtocol == (uint)0x00000001)
+            if(m_nProtocol == (uint)PROTOCOL.T0)
             {
-                // 1 is T0 and 2 is T1; any other negotiated value falls back to the raw control
+                // Any negotiated protocol other than T0 and T1 falls back to the raw control
                 // block.
                 pioSendPci = WinSCardNative.SCARD_PCI_T0;
             }
-            else if(m_nProtocol == (uint)0x00000002)
+            else if(m_nProtocol == (uint)PROTOCOL.T1)
             {
                 pioSendPci = WinSCardNative.SCARD_PCI_T1;
             }
@@ -311,11 +311,11 @@ namespace AldaTo
             IntPtr pioSendPci;
 
             // Populate request data
-            if(m_nProtocol == (uint)0x00000001)
+            if(m_nProtocol == (uint)PROTOCOL.T0)
             {
                 pioSendPci = WinSCardNative.SCARD_PCI_T0;
             }
-            else if(m_nProtocol == (uint)0x00000002)
+            else if(m_nProtocol == (uint)PROTOCOL.T1)
             {
                 pioSendPci = WinSCardNative.SCARD_PCI_T1;
             }

@@ -230,16 +230,16 @@ namespace AldaTo
 
 				m_nLastError = WinSCardNative._SCardGetStatusChange(m_hContext, (uint)dwTimeout, pReaderStates, nReaders);
 
-				// 0x8010000A (timeout) is returned to the caller rather than thrown; in that case
+				// SCARD_E_TIMEOUT is returned to the caller rather than thrown; in that case
 				// the reader states are not copied back.
-				if (m_nLastError == unchecked((int)0x8010000A))
+				if (m_nLastError == unchecked((int)SCardException.SCARD_E_TIMEOUT))
 				{
 					return m_nLastError;
 				}
 
-				// 0x8010002E is not thrown, and the states are still copied back; every other
-				// nonzero code throws.
-				if (m_nLastError != 0 && m_nLastError != unchecked((int)0x8010002E))
+				// SCARD_E_NO_READERS_AVAILABLE is not thrown, and the states are still copied back;
+				// every other nonzero code throws.
+				if (m_nLastError != 0 && m_nLastError != unchecked((int)SCardException.SCARD_E_NO_READERS_AVAILABLE))
 				{
 					string message = "SCardGetStatusChange error: " + m_nLastError;
 					throw new SCardException(message, m_nLastError);
