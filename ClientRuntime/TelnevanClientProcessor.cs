@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
-using System.Runtime.Serialization.Json;
 using ClientRuntime.TelnevanRequest;
 using System.Net.Sockets;
 using System.IO.Pipes;
@@ -141,8 +139,6 @@ namespace ClientRuntime
             {
                 NetworkStream s = tcp.GetStream();
 
-                int answerSize = 0;
-
                 //send command
                 byte[] sendBytes = Encoding.UTF8.GetBytes(request);
                 s.Write(sendBytes, 0, sendBytes.Length);
@@ -161,7 +157,6 @@ namespace ClientRuntime
                 while (!wasRead || (readBytes > 0 && !IsWholeJson(received.ToArray())))
                 {
                     readBytes = s.Read(buf, 0, buf.Length);
-                    answerSize += readBytes;
                     received.Write(buf, 0, readBytes);
                     wasRead = true;
                 }
